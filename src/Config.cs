@@ -5,7 +5,10 @@ using ObsaRex.Models;
 
 namespace ObsaRex;
 
-public enum AccessScope { LocalhostSslOnly, LocalNetwork, LocalhostAndNetwork, AnyDevice, SpecificIps }
+/// <summary>Who may reach the mailbox ports: this computer only, the local network, or listed IPs.</summary>
+public enum AccessScope { Local, Lan, AllowList }
+
+public enum ThemeMode { System, Light, Dark }
 
 /// <summary>
 /// When this is read from JSON, keys absent from the file keep the initializer defaults below.
@@ -95,10 +98,10 @@ public class AccountSettings
 public class AccessConfig
 {
     /// <summary>
-    /// Has no initializer, so a new config, or one without Scope, gets LocalhostSslOnly, the enum's
+    /// Has no initializer, so a new config, or one without Scope, gets Local, the enum's
     /// zero value.
     /// </summary>
     public AccessScope Scope { get; set; }
-    /// <summary>Used when Scope == SpecificIps — single IPs and CIDR entries.</summary>
+    /// <summary>Used when Scope == AllowList — single IPs and CIDR entries.</summary>
     public List<string> AllowedIps { get; set; } = new();
 }

@@ -6,6 +6,9 @@ namespace ObsaRex.Services;
 // Level + timestamp on every record, not just raw bytes. One Write() for everything,
 // locked by one object. Numbered is service-only.
 
+/// <summary>Ordered by severity; the names travel over the pipe and into the log file.</summary>
+public enum LogLevel { Debug, Info, Ok, Warn, Error }
+
 /// <summary>A single log record. Immutable — created at write time.</summary>
 public record LogEntry(DateTime Time, LogLevel Level, string Message)
 {

@@ -544,8 +544,8 @@ public sealed class MailProxyHost : Proxy.IProxyContext
             kv.Value.Active,
             kv.Value.Last, kv.Value.LastProtocol)).ToList();
         s.RelayRunning = Relay.Running;
-        s.RelayBindings = Relay.Bindings.Select(b => new SvcBinding(b.ip, b.port, "")).ToList();
-        s.RelayFailed = Relay.Failed.Select(f => new SvcBinding(f.ip, f.port, f.error)).ToList();
+        s.RelayBindings = Relay.Bindings.Select(b => new SvcBinding(b.Address, b.Port, "")).ToList();
+        s.RelayFailed = Relay.Failed.Select(f => new SvcBinding(f.Address, f.Port, f.Error)).ToList();
         s.RelayDevices = Relay.Devices.Select(d => new SvcDevice(d.Ip, d.Name, d.Active, d.LastSeen, d.Problem, d.Rejected)).ToList();
     }
 

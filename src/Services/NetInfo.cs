@@ -170,7 +170,7 @@ public static class NetInfo
         // {8081, 993, 993} gives "993,8081".
         string portList = string.Join(",", ports.Distinct().OrderBy(p => p)); // "993,8081"
         // Other modes: the rule is bound to the service.
-        if (AppEnv.Mode != AppEnv.Flavor.Store)
+        if (!AppEnv.IsPackaged)
         {
             // Deleting by name first makes re-running replace the rule instead of adding a second
             // one with the same name. "| Out-Null" means this text is meant for PowerShell.

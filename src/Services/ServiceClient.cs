@@ -81,7 +81,7 @@ public static class ServiceClient
             // AccessDenied depends on this exact message text.
             throw new ServiceUnavailableException("access-denied", ex);
         }
-        catch (Exception ex) when (ex is TimeoutException or OperationCanceledException or IOException)
+        catch (Exception ex) when (ex is System.TimeoutException or OperationCanceledException or IOException)
         {
             // Timeouts, cancellation and pipe errors all become ServiceUnavailableException.
             // Anything else, such as a JsonException, propagates unchanged.

@@ -236,7 +236,7 @@ public sealed class ServicePipeServer
                 return null;
 
             case "license-check":
-                await app.License.TickAsync(userInitiated: true);
+                await app.License.TickAsync(force: true);
                 return J(app.License.Snapshot());
 
             case "join-org":

@@ -110,7 +110,7 @@ public sealed class FileTreeExporter
         int folders = 0, messages = 0, failures = 0;
         long bytes = 0;
 
-        async Task Walk(JsonElement f, string relParent)
+        async System.Threading.Tasks.Task Walk(JsonElement f, string relParent)
         {
             ct.ThrowIfCancellationRequested();
             string gid = f.GetProperty("id").GetString()!;

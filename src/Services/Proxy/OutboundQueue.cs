@@ -171,7 +171,7 @@ public sealed class OutboundQueue
             {
                 // The header was already written into the .eml, so an empty header is passed.
                 await _graph.SendMimeAsync(Array.Empty<byte>(), () => File.OpenRead(eml),
-                    it.Shared ? it.Sender : null, ct, timeout: TimeSpan.FromSeconds(30));
+                    it.Shared ? it.Sender : null, ct, maxWait: TimeSpan.FromSeconds(30));
                 Remove(it, eml);
                 var age = DateTime.UtcNow - it.Created;
                 AppLogger.Ok($"[QUEUE] {it.Ip} → sent as {it.Sender} after {Human(age)} in queue. Left: {Count}.");

@@ -31,7 +31,7 @@ public sealed class Pop3GraphServer : ProxyListener
         await using var s = await LineStream.WrapAsync(client, false, cts.Token);
         var peer = Ip(client);
 
-        await s.WriteLineAsync("+OK ObsaRex POP3 " + ObsaRex.Services.Branding.Version + " ready", cts.Token);
+        await s.WriteLineAsync("+OK ObsaRex POP3 " + App.Version + " ready", cts.Token);
         string? user = null;
         Mailbox? mb = null; string shared = "";
         var items = new List<Item>();
@@ -230,7 +230,7 @@ public sealed class Pop3GraphServer : ProxyListener
     {
         if (!Ctx.IsSignedIn) throw new InvalidOperationException("Microsoft 365 sign-in required.");
         var inbox = await Ctx.Graph.GetFolderIdAsync("inbox", shared, ct) ?? throw new Exception("Inbox not found");
-        var msgs = await Ctx.Graph.ListRecentMessagesAsync(inbox, MaxMessages, shared, ct, includeAttachments: true);
+        var msgs = await Ctx.Graph.ListRecentMessagesAsync(inbox, MaxMessages, shared, ct, withSize: true);
         var items = new List<Item>();
         var uidls = new HashSet<string>(StringComparer.Ordinal);
         foreach (var m in msgs)

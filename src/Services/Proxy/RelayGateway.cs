@@ -4,6 +4,8 @@ using ObsaRex.Models;
 
 namespace ObsaRex.Services.Proxy;
 
+public enum RelayResult { Sent, Rejected, Error, Queued }
+
 public sealed record RelayEvent(DateTime Time, string Ip, RelayResult Result, string Detail);
 
 /// <summary>
