@@ -268,7 +268,7 @@ public partial class App : Application
         {
             // Asks only for log entries after the last sequence seen; the sequence is advanced
             // below so each entry is injected once.
-            var status = await ServiceClient.CallAsync<SvcStatus>("status", new { Seq = _remoteLogSeq });
+            var status = await ServiceClient.CallAsync<SvcStatus>("status", new { After = _remoteLogSeq });
             // A null status leaves ServiceOnline unchanged; the finally block still clears the
             // busy flag and refreshes.
             if (status is null) return;

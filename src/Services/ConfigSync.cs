@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace ObsaRex.Services
 {
     /// <summary>
-    /// Three-way merge of two settings.json copies against a common base
+    /// Three-way merge of two config.json copies against a common base
     /// (say "last time this machine synced"). For every top-level key:
     /// if this machine's copy changed it, that change wins; otherwise the
     /// other machine's value is taken. So a key you actually changed here

@@ -598,7 +598,7 @@ public sealed class LicenseService
         {
             try
             {
-                JsonElement? j = await ServiceClient.CallAsync("join-org", new { key });
+                JsonElement? j = await ServiceClient.CallAsync("join-org", new { Key = key });
                 // A null reply gives "offline". A missing property throws and also ends as
                 // "offline".
                 return (j?.GetProperty("Result").GetString() ?? "offline",

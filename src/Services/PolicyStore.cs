@@ -26,7 +26,7 @@ namespace ObsaRex.Services;
 /// </code>
 ///
 /// Policies always win over the respective setting; the user's own values are remembered so that
-/// <c>prefs.json</c> keeps them instead of the policy values.
+/// <c>config.json</c> keeps them instead of the policy values.
 /// </summary>
 public static class PolicyStore
 {
@@ -129,7 +129,7 @@ public static class PolicyStore
     // ── application ──────────────────────────────────────────────────────────
 
     /// <summary>
-    /// Overlay policy values onto a freshly loaded config (call after reading <c>prefs.json</c>).
+    /// Overlay policy values onto a freshly loaded config (call after reading <c>config.json</c>).
     /// <paramref name="cfg"/> must already hold the defaults + prefs, so user values can be snapshotted from it.
     /// </summary>
     public static void Apply(AppConfig cfg, JsonSerializerOptions json, bool log = true)
@@ -168,7 +168,7 @@ public static class PolicyStore
         }
     }
 
-    /// <summary>JSON for <c>prefs.json</c>: the in-memory config containing only the user's own (unmanaged) values.</summary>
+    /// <summary>JSON for <c>config.json</c>: the in-memory config containing only the user's own (unmanaged) values.</summary>
     public static string Serialize(AppConfig cfg, JsonSerializerOptions json)
     {
         var node = (JsonObject?)JsonSerializer.SerializeToNode(cfg, json)!;

@@ -243,8 +243,8 @@ public sealed class ServicePipeServer
             {
                 // A missing Key, or a Key of JSON null, is passed on as an empty string.
                 string key = req.Args is { } a && a.TryGetProperty("Key", out var e) ? e.GetString() ?? "" : "";
-                var (reached, message) = await app.License.JoinOrgAsync(key);
-                return J(new { Reached = reached, Message = message });
+                var (result, org) = await app.License.JoinOrgAsync(key);
+                return J(new { Result = result, Org = org });
             }
 
             case "restart":
