@@ -112,5 +112,7 @@ public static class LanguageHelper
         merged.Add(new ResourceDictionary { Source = new Uri(FileFor(Fallback), UriKind.Relative) });
         if (Current != Fallback)
             merged.Add(new ResourceDictionary { Source = new Uri(FileFor(Current), UriKind.Relative) });
+        // Texts bound through L do not follow the dictionaries by themselves.
+        Converters.L.I.Refresh();
     }
 }
