@@ -93,7 +93,10 @@ public sealed class AuthService
     private const string Authority = "https://login.microsoftonline.com/organizations";
     private MsalCacheHelper? _cacheHelper;
     private byte[]? _handoverCache;
-    public const string GraphBase = "https://graph.microsoft.com/v1.0";
+    /// <summary>
+    /// If the variable is unset or empty, Microsoft Graph itself is used.
+    /// </summary>
+    public static string GraphBase => Environment.GetEnvironmentVariable("OBSAREX_GRAPH") is { Length: > 0 } g ? g : "https://graph.microsoft.com/v1.0";
 
     private async Task<IPublicClientApplication> AppAsync()
     {

@@ -72,7 +72,7 @@ public sealed class GraphMailService
     {
         // maxWait lets a send use its own retry budget instead of the 90 s default.
         using var resp = await SendRawAsync(
-            () => new HttpRequestMessage(HttpMethod.Post, "https://graph.microsoft.com/v1.0" + Root(shared) + "/sendMail") { Content = content() },
+            () => new HttpRequestMessage(HttpMethod.Post, AuthService.GraphBase + Root(shared) + "/sendMail") { Content = content() },
             shared, ct, maxWait);
         if (!resp.IsSuccessStatusCode) { var status = resp.StatusCode; var err = await resp.Content.ReadAsStringAsync(ct); throw GraphError(status, err); }
     }
@@ -80,7 +80,7 @@ public sealed class GraphMailService
     /// <summary>Create a message in a folder from raw MIME; returns the new message id.</summary>
     public async Task<string?> CreateMimeAsync(string folderId, byte[] mime, string? shared, CancellationToken ct)
     {
-        using var resp = await SendRawAsync(() => new HttpRequestMessage(HttpMethod.Post, "https://graph.microsoft.com/v1.0" + Root(shared) + "/mailFolders/" + folderId + "/messages")
+        using var resp = await SendRawAsync(() => new HttpRequestMessage(HttpMethod.Post, AuthService.GraphBase + Root(shared) + "/mailFolders/" + folderId + "/messages")
         {
             Content = new Base64Content(new MemoryStream(mime, writable: false))
         }, shared, ct);
@@ -124,7 +124,7 @@ public sealed class GraphMailService
         var result = new List<JsonElement>();
         // $top is capped at 1000 per page. Paging continues until max messages have been
         // collected.
-        var url = "https://graph.microsoft.com/v1.0" + Root(shared) + "/mailFolders/" + folderId
+        var url = AuthService.GraphBase + Root(shared) + "/mailFolders/" + folderId
                 + "/messages" + $"?$top={Math.Min(max, 1000)}&$orderby=receivedDateTime desc&$select={MessageFields}"
                 + (withSize ? "&$expand=singleValueExtendedProperties($filter=id eq '" + SizeProp + "')" : "");
         // If max is 0 or less, no request is made and the list is empty.
@@ -165,7 +165,7 @@ public sealed class GraphMailService
     public async Task<List<JsonElement>> ListAllFoldersAsync(string? parentId, string? shared, CancellationToken ct)
     {
         var root = parentId == null ? Root(shared) + "/mailFolders" : Root(shared) + "/mailFolders/" + parentId + "/childFolders";
-        var next = "https://graph.microsoft.com/v1.0" + root + "?$top=200&$select=id,displayName,totalItemCount";
+        var next = AuthService.GraphBase + root + "?$top=200&$select=id,displayName,totalItemCount";
         var all = new List<JsonElement>();
         while (next != null)
         {
@@ -182,7 +182,7 @@ public sealed class GraphMailService
     /// </summary>
     public async IAsyncEnumerable<string> EnumerateMessageIdsAsync(string folderId, string? shared, [EnumeratorCancellation] CancellationToken ct)
     {
-        var url = "https://graph.microsoft.com/v1.0" + Root(shared) + "/mailFolders/" + folderId
+        var url = AuthService.GraphBase + Root(shared) + "/mailFolders/" + folderId
                 + "/messages?$top=100&$select=id&$orderby=receivedDateTime asc";
         while (url != null)
         {
@@ -197,7 +197,7 @@ public sealed class GraphMailService
     public async Task<byte[]> GetMimeAsync(string messageId, string? shared, CancellationToken ct)
     {
         using var resp = await SendRawAsync(() => new HttpRequestMessage(HttpMethod.Get,
-            "https://graph.microsoft.com/v1.0" + Root(shared) + "/messages/" + messageId + "/$value"), shared, ct);
+            AuthService.GraphBase + Root(shared) + "/messages/" + messageId + "/$value"), shared, ct);
         if (!resp.IsSuccessStatusCode) { var status = resp.StatusCode; var err = await resp.Content.ReadAsStringAsync(ct); throw GraphError(status, err); }
         return await resp.Content.ReadAsByteArrayAsync(ct);
     }
@@ -226,7 +226,7 @@ public sealed class GraphMailService
 
     // --- plumbing -------------------------------------------------------------
     private Task<JsonElement> GetJsonAsync(string path, string? shared, CancellationToken ct) =>
-        GetJsonAbsoluteAsync("https://graph.microsoft.com/v1.0" + path, shared, ct);
+        GetJsonAbsoluteAsync(AuthService.GraphBase + path, shared, ct);
 
     private async Task<JsonElement> GetJsonAbsoluteAsync(string absoluteUrl, string? shared, CancellationToken ct)
     {
@@ -240,7 +240,7 @@ public sealed class GraphMailService
 
     private async Task SendJsonAsync(HttpMethod method, string path, string? json, string? shared, CancellationToken ct)
     {
-        using var resp = await SendRawAsync(() => new HttpRequestMessage(method, "https://graph.microsoft.com/v1.0" + path)
+        using var resp = await SendRawAsync(() => new HttpRequestMessage(method, AuthService.GraphBase + path)
         {
             Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json")
         }, shared, ct);

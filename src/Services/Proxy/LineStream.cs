@@ -1,14 +1,36 @@
 using System.IO;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Text;
 
 namespace ObsaRex.Services.Proxy;
 
 /// <summary>A stream with a small read buffer in front, CRLF lines and exact literals, data spooled to disk.</summary>
-public sealed class LineStream
+public sealed class LineStream : IAsyncDisposable
 {
     public Stream Inner { get; private set; }
 
     public LineStream(Stream inner) => Inner = inner;
+
+    /// <summary>
+    /// Lines over the client's socket, or over a server-side TLS stream when the whole
+    /// connection is encrypted from the first byte (no STARTTLS dance).
+    /// </summary>
+    public static async Task<LineStream> WrapAsync(TcpClient client, bool useTls, CancellationToken ct)
+    {
+        Stream net = client.GetStream();
+        if (!useTls) return new LineStream(net);
+        // Disposing the TLS stream also closes the socket stream.
+        var ssl = new SslStream(net, leaveInnerStreamOpen: false);
+        await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
+        {
+            ServerCertificate = LocalTls.Certificate,
+            ClientCertificateRequired = false
+        }, ct);
+        return new LineStream(ssl);
+    }
+
+    public ValueTask DisposeAsync() => Inner.DisposeAsync();
 
     private readonly byte[] _buf = new byte[16 * 1024];
     private const int MaxLine = 64 * 1024;

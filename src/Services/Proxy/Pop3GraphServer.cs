@@ -28,7 +28,7 @@ public sealed class Pop3GraphServer : ProxyListener
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(appCt);
         cts.CancelAfter(Timeout);
-        await using var s = await LineStream.WrapAsync(client, false, cts.Token);
+        await using var s = await LineStream.WrapAsync(client, UseTls, cts.Token);
         var peer = Ip(client);
 
         await s.WriteLineAsync("+OK ObsaRex POP3 " + App.Version + " ready", cts.Token);
@@ -185,7 +185,7 @@ public sealed class Pop3GraphServer : ProxyListener
                         if (cmd == "TOP") mime = TopOf(mime, int.TryParse(topArg2 ?? "0", out var tl) ? Math.Max(0, tl) : 0);
                         // The octet count is taken before dot-stuffing.
                         await s.WriteLineAsync($"+OK {mime.Length} octets", cts.Token);
-                        await WriteMultilineAsync(s.BaseStream, mime, cts.Token);
+                        await WriteMultilineAsync(s.Inner, mime, cts.Token);
                         break;
                         }
                     case "DELE":
@@ -252,6 +252,34 @@ public sealed class Pop3GraphServer : ProxyListener
         // Accepts 1..items.Count and returns the 0-based index.
         if (!int.TryParse(arg, out var n) || n < 1 || n > items.Count) return false;
         idx = n - 1; return true;
+    }
+
+    private static string Ip(TcpClient client) => RemoteAddress(client).ToString();
+
+    private static Task FailSignedOut(LineStream s) =>
+        s.WriteLineAsync("-ERR [SYS/TEMP] " + Failure.ClientText(OutageReason.SignIn), CancellationToken.None);
+
+    /// <summary>The error line to send while the licence blocks the proxy; null when it does not.</summary>
+    private string? LicenseGate(string peer)
+    {
+        if (!Ctx.LicenseBlocked) return null;
+        AppLogger.Warn("[POP3] " + peer + ": login refused, the licence is not active.");
+        return LicenseLine;
+    }
+
+    /// <summary>The mailbox the USER/PASS pair opens, and its address when it is a shared one ("" for the own mailbox).</summary>
+    private (Mailbox Mailbox, string Shared)? ParseLogin(string? user, string password)
+    {
+        var mb = user is null ? null : Ctx.ValidateLocal(user, password);
+        if (mb == null)
+        {
+            AppLogger.Warn("[POP3] Local login rejected for «" + user + "».");
+            return null;
+        }
+        MarkAuthenticated(mb);
+        AppLogger.Ok("[POP3] " + mb.Address + ": client authenticated.");
+        Ctx.ReportSuccess(Protocol, mb.Address);
+        return (mb, mb.Kind == MailboxKind.Shared ? mb.Address : "");
     }
 
     private static async Task WriteCapaAsync(LineStream s, CancellationToken ct)

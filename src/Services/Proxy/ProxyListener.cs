@@ -345,18 +345,7 @@ public abstract class ProxyListener
 	/// the first byte (no STARTTLS dance).
 	/// </summary>
 	protected async Task<Stream> OpenClientStreamAsync(TcpClient client, CancellationToken ct)
-	{
-		var net = client.GetStream();
-		if (!UseTls) return net;
-		// Disposing the TLS stream also closes the socket stream.
-		var ssl = new SslStream(net, leaveInnerStreamOpen: false);
-		await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
-		{
-			ServerCertificate = LocalTls.Certificate,
-			ClientCertificateRequired = false
-		}, ct);
-		return ssl;
-	}
+		=> (await LineStream.WrapAsync(client, UseTls, ct)).Inner;
 
 	/// <summary>One wire protocol (SMTP/IMAP/POP3). The only part of a listener that is not shared.</summary>
 	protected abstract Task HandleSessionAsync(TcpClient client, CancellationToken appCt);
