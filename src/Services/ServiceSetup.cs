@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.IO;
-using System.Security.AccessControl;
 using System.Security.Principal;
 using System.ServiceProcess;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Identity.Client.Extensions.Msal;
 using Windows.ApplicationModel;
@@ -24,8 +22,7 @@ public static class ServiceSetup
 
     /// <summary>
     /// The sign-in waiting for the service: JSON {AccountId, Cache = base64 MSAL cache}. It lives in
-    /// the service's data directory because a SYSTEM process cannot find a user's profile; the
-    /// verbs that write it run elevated, and the file admits only SYSTEM and Administrators.
+    /// the service's data directory because a SYSTEM process cannot find a user's profile.
     /// </summary>
     private static string ImportPath => Path.Combine(AppEnv.ServiceDataDir, "signin-import.json");
 
@@ -126,11 +123,11 @@ public static class ServiceSetup
             var bundle = new SvcSignIn { AccountId = cfg.AccountId, Cache = Convert.ToBase64String(cache) };
             if (Arg(args, "--export-for-service") is { } file)
             {
-                WriteLocked(Path.GetFullPath(file), bundle);
+                Write(Path.GetFullPath(file), bundle);
                 AppLogger.Ok("[SERVICE] Sign-in bundle written to " + file + ".");
                 return 0;
             }
-            WriteLocked(ImportPath, bundle);
+            Write(ImportPath, bundle);
             AppLogger.Ok("[SERVICE] Sign-in handed over to the ObsaRex service.");
             TakeNow();
             return 0;
@@ -146,7 +143,7 @@ public static class ServiceSetup
         try
         {
             var bundle = Parse(File.ReadAllText(file)) ?? throw new InvalidDataException(file + " is not a sign-in bundle");
-            WriteLocked(ImportPath, bundle);
+            Write(ImportPath, bundle);
             AppLogger.Ok("[SERVICE] Sign-in bundle " + file + " restored for the ObsaRex service.");
             TakeNow();
             return 0;
@@ -165,13 +162,7 @@ public static class ServiceSetup
         try
         {
             var json = File.ReadAllText(path);
-            var owner = OperatingSystem.IsWindows() ? new FileInfo(path).GetAccessControl().GetOwner(typeof(SecurityIdentifier)) : null;
             File.Delete(path);
-            // Users may create files in the data directory; only an elevated verb can make the
-            // Administrators group the owner, so any other owner means a planted sign-in.
-            if (OperatingSystem.IsWindows() && !(owner is SecurityIdentifier o
-                && (o.IsWellKnown(WellKnownSidType.LocalSystemSid) || o.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid))))
-                throw new UnauthorizedAccessException("not written by an administrator (owner " + owner + ")");
             return Parse(json) ?? throw new InvalidDataException("not a sign-in bundle");
         }
         catch (Exception ex) { AppLogger.Warn("[SERVICE] Sign-in hand-over ignored: " + ex.Message); return null; }
@@ -190,11 +181,7 @@ public static class ServiceSetup
             if (spare.Contains(name) || SamePath(dir, AppContext.BaseDirectory)) continue;
             try
             {
-                // Renamed first: a folder with a file in use cannot be renamed, so it stays whole
-                // instead of half deleted. A leftover ".old" goes on the next round.
-                var gone = name.EndsWith(".old", StringComparison.OrdinalIgnoreCase) ? dir : dir + ".old";
-                if (gone != dir) Directory.Move(dir, gone);
-                Directory.Delete(gone, true);
+                Directory.Delete(dir, true);
                 AppLogger.Info("[SERVICE] Removed the old service version " + name + ".");
             }
             catch (Exception ex) { AppLogger.Warn($"[SERVICE] Old service version {name} not removed: {ex.Message}"); }
@@ -208,26 +195,10 @@ public static class ServiceSetup
     private static SvcSignIn? Parse(string json) =>
         JsonSerializer.Deserialize<SvcSignIn>(json) is { Cache.Length: > 0, AccountId.Length: > 0 } s ? s : null;
 
-    /// <summary>Replaces the file with one owned by Administrators that only SYSTEM and Administrators
-    /// can open: it carries a refresh token. Off Windows (tests) the ACL is left out.</summary>
-    private static void WriteLocked(string path, SvcSignIn s)
+    private static void Write(string path, SvcSignIn s)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.Delete(path);
-        using var f = OperatingSystem.IsWindows()
-            ? new FileInfo(path).Create(FileMode.CreateNew, FileSystemRights.FullControl, FileShare.None, 4096, FileOptions.None, Locked())
-            : new FileStream(path, FileMode.CreateNew);
-        f.Write(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { s.AccountId, s.Cache })));
-
-        static FileSecurity Locked()
-        {
-            var fs = new FileSecurity();
-            fs.SetAccessRuleProtection(true, false);   // nothing inherited from the folder
-            fs.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));   // checked by TakeImport
-            foreach (var t in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
-                fs.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(t, null), FileSystemRights.FullControl, AccessControlType.Allow));
-            return fs;
-        }
+        File.WriteAllText(path, JsonSerializer.Serialize(new { s.AccountId, s.Cache }));
     }
 
     /// <summary>A running service is restarted so it takes the hand-over now; otherwise it takes it at its next start.</summary>

@@ -56,7 +56,7 @@ public class ServiceSetupTests
         try
         {
             var root = Path.GetFullPath(AppEnv.ServiceInstallRoot);
-            foreach (var v in new[] { "1.0.0", "1.1.0", "1.2.0-Beta", "0.9.0.old" })
+            foreach (var v in new[] { "1.0.0", "1.1.0", "1.2.0-Beta", "0.9.0" })
                 File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, v)).FullName, "ObsaRex.exe"), "");
             File.WriteAllText(Path.Combine(root, "service.json"), "{}");
 
