@@ -117,6 +117,32 @@ public sealed class GraphMailService
         catch (GraphException) { return null; }
     }
 
+    /// <summary>
+    /// Whether the signed-in user may open a mailbox: reading its inbox succeeds only with read
+    /// access. Never throws; Detail carries Graph's code and message.
+    /// </summary>
+    public async Task<(MailboxAccess Access, string Detail)> ProbeMailboxAsync(string address, CancellationToken ct)
+    {
+        try
+        {
+            await GetJsonAsync(Root(address) + "/mailFolders/inbox?$select=id", address, ct);
+            return (MailboxAccess.Ok, "");
+        }
+        catch (GraphException ex) when (ex.Status == HttpStatusCode.Forbidden || ex.Code == "ErrorAccessDenied")
+        {
+            return (MailboxAccess.NoAccess, ex.Message);
+        }
+        catch (GraphException ex) when (ex.Status == HttpStatusCode.NotFound || ex.Code is "ErrorInvalidUser" or "MailboxNotEnabledForRESTAPI")
+        {
+            return (MailboxAccess.NotFound, ex.Message);
+        }
+        catch (Exception ex)
+        {
+            // Throttling, the network, a timeout: the callers try again later.
+            return (MailboxAccess.Unknown, ex.Message);
+        }
+    }
+
     /// <summary>Up to <paramref name="max"/> of the newest messages in a folder, returned oldest first.</summary>
     /// <param name="withSize">Also expand the message size property (read it with <see cref="SizeOf"/>).</param>
     public async Task<List<JsonElement>> ListRecentMessagesAsync(string folderId, int max, string? shared, CancellationToken ct, bool withSize = false)
@@ -353,6 +379,9 @@ public sealed class GraphMailService
         return new GraphException(code, message, codeName);
     }
 }
+
+/// <summary>What <see cref="GraphMailService.ProbeMailboxAsync"/> found out about a mailbox.</summary>
+public enum MailboxAccess { Ok, NoAccess, NotFound, Unknown }
 
 /// <summary>A failed Graph call: the HTTP status, the service's error code and its message.</summary>
 public sealed class GraphException : Exception
