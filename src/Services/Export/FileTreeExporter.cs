@@ -47,7 +47,7 @@ public sealed class FileTreeExporter
         Directory.CreateDirectory(root);
         bool toMsg = ext == "msg";
         return await WalkAsync(addr, shared, progress, ct,
-            rel => { string d = Path.Combine(root, rel); Directory.CreateDirectory(d); return d; },
+            (_, rel, _) => { string d = Path.Combine(root, rel); Directory.CreateDirectory(d); return d; },
             async (dir, mime, seq, subject, from, date) =>
             {
                 // seq counts only messages fetched and parsed in this folder, starting at 1; the
@@ -79,7 +79,7 @@ public sealed class FileTreeExporter
         string root = Path.Combine(destDir, Safe(addr) + "_mbox");
         Directory.CreateDirectory(root);
         return await WalkAsync(addr, shared, progress, ct,
-            rel => { string leaf = rel.Replace(Path.DirectorySeparatorChar, '.'); if (leaf.Length == 0) leaf = "mail";
+            (_, rel, _) => { string leaf = rel.Replace(Path.DirectorySeparatorChar, '.'); if (leaf.Length == 0) leaf = "mail";
                      return new FileStream(Path.Combine(root, leaf + ".mbox"), FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true); },
             async (fs, mime, _, _, from, date) =>
             {
@@ -91,17 +91,20 @@ public sealed class FileTreeExporter
                 await stream.WriteAsync(body, ct);
                 // The blank separator line must follow a complete line, so a body without a
                 // trailing LF first gets a CRLF.
-                if (body.Length != 0 && body[^1] != (byte)'\n') await stream.WriteAsync(Crlf, ct);
+                bool endLine = body.Length != 0 && body[^1] != (byte)'\n';
+                if (endLine) await stream.WriteAsync(Crlf, ct);
                 await stream.WriteAsync(Crlf, ct);
-                return (long)sep.Length + body.Length + 4;
+                return (long)sep.Length + body.Length + (endLine ? 4 : 2);
             },
             fs => ((FileStream)fs).Dispose());
     }
 
-    /// <summary>Shared walker: recursion, counters, progress. <paramref name="enterFolder"/> returns a
-    /// per-folder context; <paramref name="writeMessage"/> returns bytes written for that message.</summary>
-    private async Task<ExportResult> WalkAsync(string addr, bool shared, IProgress<ExportProgress> progress,
-        CancellationToken ct, Func<string, object> enterFolder,
+    /// <summary>Shared walker (also PstExporter's): recursion, counters, progress.
+    /// <paramref name="enterFolder"/> gets the parent's context (null at the top level, already
+    /// closed for mbox), the relative path and the display name, and returns a per-folder context;
+    /// <paramref name="writeMessage"/> returns bytes written for that message.</summary>
+    internal async Task<ExportResult> WalkAsync(string addr, bool shared, IProgress<ExportProgress> progress,
+        CancellationToken ct, Func<object?, string, string, object> enterFolder,
         Func<object, byte[], int, string, string, string, Task<long>> writeMessage,
         Action<object> closeFolder)
     {
@@ -110,7 +113,7 @@ public sealed class FileTreeExporter
         int folders = 0, messages = 0, failures = 0;
         long bytes = 0;
 
-        async System.Threading.Tasks.Task Walk(JsonElement f, string relParent)
+        async System.Threading.Tasks.Task Walk(JsonElement f, string relParent, object? parentCtx)
         {
             ct.ThrowIfCancellationRequested();
             string gid = f.GetProperty("id").GetString()!;
@@ -118,8 +121,8 @@ public sealed class FileTreeExporter
             string name = f.TryGetProperty("displayName", out var dn) && dn.GetString() is { Length: > 0 } dnStr ? dnStr : "Folder";
             string rel = relParent.Length == 0 ? Safe(name) : Path.Combine(relParent, Safe(name));
             // For .eml/.msg the context is the folder's directory path; for mbox it is an open
-            // FileStream that closeFolder disposes.
-            object ctx = enterFolder(rel);               // dir or opened stream
+            // FileStream that closeFolder disposes; for PST it is the folder in the PST file.
+            object ctx = enterFolder(parentCtx, rel, name); // dir, opened stream or PST folder
             folders++;
             progress.Report(new ExportProgress("folders", folders, messages, bytes, name));
             try
@@ -150,12 +153,12 @@ public sealed class FileTreeExporter
             // Subfolders are walked only after closeFolder, so at most one mbox stream is open at
             // any depth.
             foreach (JsonElement child in await _graph.ListAllFoldersAsync(gid, sh, ct))
-                await Walk(child, rel);
+                await Walk(child, rel, ctx);
         }
 
         // A null parent lists the top-level folders.
         foreach (JsonElement top in await _graph.ListAllFoldersAsync(null, sh, ct))
-            await Walk(top, "");
+            await Walk(top, "", null);
 
         AppLogger.Ok($"[Export] {addr}: {messages} message(s) in {folders} folder(s), {failures} skipped, {bytes} bytes.");
         progress.Report(new ExportProgress("done", folders, messages, bytes, ""));
