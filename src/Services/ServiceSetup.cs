@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text.Json;
-using Microsoft.Identity.Client.Extensions.Msal;
 using Windows.ApplicationModel;
 
 namespace ObsaRex.Services;
@@ -17,9 +16,6 @@ public static class ServiceSetup
 {
     private const string Name = AppEnv.ServiceName;
 
-    /// <summary>Same value as App.Version: both read this assembly's version.</summary>
-    private static string Version => typeof(ServiceSetup).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
-
     /// <summary>
     /// The sign-in waiting for the service: JSON {AccountId, Cache = base64 MSAL cache}. It lives in
     /// the service's data directory because a SYSTEM process cannot find a user's profile.
@@ -32,7 +28,7 @@ public static class ServiceSetup
     {
         try
         {
-            var ver = Version;
+            var ver = App.Version;
             var dir = Path.Combine(AppEnv.ServiceInstallRoot, ver);
             var exe = Path.Combine(dir, "ObsaRex.exe");
             // A reinstall stops the service first, so the copy can overwrite the files it runs.
@@ -116,9 +112,7 @@ public static class ServiceSetup
         {
             var cfg = ConfigStore.Load();
             if (cfg.AccountId.Length == 0) return Fail($"No signed-in account to hand over (config in {ConfigStore.Dir}).", 2);
-            // What AuthService.ExportCacheAsync reads (AuthService is not in the build yet).
-            var props = new StorageCreationPropertiesBuilder("msal.cache", ConfigStore.Dir).Build();
-            var cache = MsalCacheHelper.CreateAsync(props).GetAwaiter().GetResult().LoadUnencryptedTokenCache();
+            var cache = new AuthService(cfg).ExportCacheAsync().GetAwaiter().GetResult();
             if (cache is not { Length: > 0 }) return Fail("The sign-in token cache is empty or unavailable.", 2);
             var bundle = new SvcSignIn { AccountId = cfg.AccountId, Cache = Convert.ToBase64String(cache) };
             if (Arg(args, "--export-for-service") is { } file)

@@ -21,6 +21,9 @@ public enum SymbolRegular { Search20 }
 /// <summary>A window whose client area can take over the system title bar.</summary>
 public class FluentWindow : Window
 {
+    /// <summary>The window takes its background from the theme's base brush unless it sets one.</summary>
+    public FluentWindow() => SetResourceReference(BackgroundProperty, "SolidBackgroundFillColorBaseBrush");
+
     public static readonly DependencyProperty ExtendsContentIntoTitleBarProperty = DependencyProperty.Register(
         nameof(ExtendsContentIntoTitleBar), typeof(bool), typeof(FluentWindow),
         new PropertyMetadata(false, (d, e) => ((FluentWindow)d).ApplyChrome((bool)e.NewValue)));

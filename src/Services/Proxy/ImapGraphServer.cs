@@ -80,7 +80,7 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
                         await s.WriteLineAsync(tag + " OK CAPABILITY completed", ct);
                         break;
                     case "ID":
-                        await s.WriteLineAsync("* ID (\"name\" \"ObsaRex\" \"version\" \"" + App.Version + "\")", ct);
+                        await s.WriteLineAsync("* ID (\"name\" \"ObsaRex\" \"version\" \"" + Version() + "\")", ct);
                         await s.WriteLineAsync(tag + " OK ID completed", ct);
                         break;
                     case "NAMESPACE":
@@ -267,6 +267,9 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
         s.WriteLineAsync(tag + " NO Not authenticated", ct);
         return true;
     }
+
+    /// <summary>The version the ID reply names; read only when a client asks for it.</summary>
+    private static string Version() => App.Version;
 
     // null = own mailbox; a shared mailbox is addressed by its address
     private static string? Shared(Mailbox mb)
