@@ -68,7 +68,7 @@ public static class ServiceSetup
                 AppLogger.Ok("[SERVICE] The ObsaRex service is removed.");
             }
             else AppLogger.Info("[SERVICE] The ObsaRex service is not installed.");
-            File.Delete(ImportPath);
+            if (Directory.Exists(AppEnv.ServiceDataDir)) File.Delete(ImportPath);
             var root = AppEnv.ServiceInstallRoot;
             if (!Directory.Exists(root)) return 0;
             CleanupOldVersions(Array.Empty<string>());

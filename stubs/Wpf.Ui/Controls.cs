@@ -21,8 +21,13 @@ public enum SymbolRegular { Search20 }
 /// <summary>A window whose client area can take over the system title bar.</summary>
 public class FluentWindow : Window
 {
-    /// <summary>The window takes its background from the theme's base brush unless it sets one.</summary>
-    public FluentWindow() => SetResourceReference(BackgroundProperty, "SolidBackgroundFillColorBaseBrush");
+    /// <summary>The window takes its background from the theme's base brush and its text colour from
+    /// the theme's TextPrimary, unless it sets them.</summary>
+    public FluentWindow()
+    {
+        SetResourceReference(BackgroundProperty, "SolidBackgroundFillColorBaseBrush");
+        SetResourceReference(ForegroundProperty, "TextPrimary");
+    }
 
     public static readonly DependencyProperty ExtendsContentIntoTitleBarProperty = DependencyProperty.Register(
         nameof(ExtendsContentIntoTitleBar), typeof(bool), typeof(FluentWindow),

@@ -45,6 +45,19 @@ public class ServiceSetupTests
     }
 
     [Fact]
+    public void UninstallWithoutServiceOrDataFolderSucceeds()
+    {
+        if (Path.IsPathRooted(AppEnv.ServiceInstallRoot)) return;
+        // The log keeps the folder it found first, so it must not be the one to create the missing folder.
+        AppLogger.Info("uninstall test");
+        var missing = Path.Combine(TestData.Dir, "never-started");
+        Environment.SetEnvironmentVariable("OBSAREX_SERVICE_DATA", missing);
+        try { Assert.Equal(0, ServiceSetup.Uninstall([])); }
+        finally { Environment.SetEnvironmentVariable("OBSAREX_SERVICE_DATA", TestData.Dir); }
+        Assert.False(Directory.Exists(missing));
+    }
+
+    [Fact]
     public void CleanupSparesTheKeptVersionsWhateverTheirCase()
     {
         // Off Windows ProgramFiles is "", so the root is relative to the working folder: run it in a
