@@ -76,19 +76,53 @@ public class MailServerTests
             Assert.StartsWith("f OK", c.Until("", "f ").Last());
             Assert.Contains(ctx.Server.Messages(ctx.Box.Address, "inbox"), m => m.Subject == "Appended" && m.IsRead);
 
-            c.Until("g STORE 1 +FLAGS (\\Deleted)", "g ");
+            c.Until("g STORE 1 +FLAGS \\Deleted", "g "); // a single flag may go without parentheses
             Assert.StartsWith("h OK", c.Until("h EXPUNGE", "h ").Last());
             Assert.DoesNotContain(ctx.Server.Messages(ctx.Box.Address, "inbox"), m => m.Id == first);
         }
         finally { imap.Stop(); }
     }
 
-    private static void SendMessage(Client c, string from, string to, string subject, string expectedPrefix = "250")
+    [Fact]
+    public void ImapServesNumberedPartsAndExpungesOnlyTheGivenUids()
+    {
+        using var ctx = new TestContext("parts@contoso.com");
+        ctx.Server.AddMessage(ctx.Box.Address, "inbox", Encoding.UTF8.GetBytes(
+            $"From: <parts@contoso.com>\r\nSubject: Parts\r\nMessage-ID: <{Guid.NewGuid():N}@test>\r\nMIME-Version: 1.0\r\n" +
+            "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nFirst part.\r\n" +
+            "--b\r\nContent-Type: text/plain\r\n\r\nSecond part.\r\n--b--\r\n"));
+        ctx.AddMessage("inbox", "Two");
+        ctx.AddMessage("inbox", "Three");
+        var imap = new ImapGraphServer(ctx);
+        using var c = new Client(imap.Start(21432));
+        try
+        {
+            c.Read();
+            c.Until("a LOGIN parts@contoso.com secret", "a ");
+            c.Until("b SELECT INBOX", "b ");
+            var part = string.Join("\n", c.Until("c FETCH 1 (BODY.PEEK[2])", "c "));
+            Assert.Contains("Second part.", part);
+            Assert.DoesNotContain("First part.", part);
+            var rest = string.Join("\n", c.Until("d FETCH 1 (BODY.PEEK[HEADER.FIELDS.NOT (SUBJECT)])", "d "));
+            Assert.Contains("Message-ID:", rest);
+            Assert.DoesNotContain("Subject:", rest);
+
+            c.Until("e STORE 2:3 +FLAGS (\\Deleted)", "e ");
+            var uid = System.Text.RegularExpressions.Regex.Match(string.Join("\n", c.Until("f FETCH 2 (UID)", "f ")), @"UID (\d+)").Groups[1].Value;
+            Assert.StartsWith("g OK", c.Until("g UID EXPUNGE " + uid, "g ").Last());
+            var left = ctx.Server.Messages(ctx.Box.Address, "inbox").Select(m => m.Subject).ToList();
+            Assert.DoesNotContain("Two", left);
+            Assert.Contains("Three", left);
+        }
+        finally { imap.Stop(); }
+    }
+
+    private static void SendMessage(Client c, string from, string to, string subject, string expectedPrefix = "250", string body = "Body.\r\n")
     {
         Assert.StartsWith("250", c.Ask($"MAIL FROM:<{from}>"));
         Assert.StartsWith("250", c.Ask($"RCPT TO:<{to}>"));
         Assert.StartsWith("354", c.Ask("DATA"));
-        c.Send(Encoding.UTF8.GetString(TestContext.Mime(from, to, subject, "Body.\r\n")) + ".");
+        c.Send(Encoding.UTF8.GetString(TestContext.Mime(from, to, subject, body)) + ".");
         Assert.StartsWith(expectedPrefix, c.Read());
     }
 
@@ -108,6 +142,10 @@ public class MailServerTests
             SendMessage(c, "smtp@contoso.com", "bob@contoso.com", "Report");
             Assert.Contains(ctx.Server.Messages("bob@contoso.com", "inbox"), m => m.Subject == "Report");
             Assert.Contains(ctx.Server.Messages("smtp@contoso.com", "sentitems"), m => m.Subject == "Report");
+            // A dot between bare line feeds is body text: only CRLF "." CRLF ends the data.
+            SendMessage(c, "smtp@contoso.com", "bob@contoso.com", "Dots", body: "One\n.\nNOOP\r\n");
+            Assert.StartsWith("250", c.Ask("NOOP"));
+            Assert.Contains("NOOP", Encoding.UTF8.GetString(ctx.Server.Messages("bob@contoso.com", "inbox").Single(m => m.Subject == "Dots").Mime));
         }
         finally { smtp.Stop(); }
     }

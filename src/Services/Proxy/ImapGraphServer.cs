@@ -99,7 +99,7 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
                         break;
 
                     case "IDLE":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         if (sel == null) { await s.WriteLineAsync(tag + " NO No mailbox selected", ct); break; }
                         // Some clients end each IDLE with DONE and re-issue it
                         // immediately. An IDLE arriving within 500 ms of the
@@ -128,47 +128,47 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
                     // -------------------------------------------------------
                     case "LIST":
                     case "LSUB":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         await ListAsync(tag, cmd, arg, auth!, s, ct);
                         break;
                     case "SELECT":
                     case "EXAMINE":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         sel = await SelectAsync(tag, cmd, arg, auth!, s, ct);
                         break;
                     case "STATUS":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         await StatusAsync(tag, arg, auth!, s, ct);
                         break;
                     case "FETCH":
                     case "UID":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         if (sel == null) { await s.WriteLineAsync(tag + " NO No mailbox selected", ct); break; }
                         await HandleFetchStoreAsync(tag, cmd, arg, sel, auth!, s, ct);
                         break;
                     case "STORE":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         if (sel == null) { await s.WriteLineAsync(tag + " NO No mailbox selected", ct); break; }
                         await StoreAsync(tag, arg, false, sel, auth!, s, ct);
                         break;
                     case "COPY":
                     case "MOVE":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         if (sel == null) { await s.WriteLineAsync(tag + " NO No mailbox selected", ct); break; }
                         await CopyMoveAsync(tag, arg, cmd == "MOVE", false, sel, auth!, s, ct);
                         break;
                     case "EXPUNGE":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         if (sel == null) { await s.WriteLineAsync(tag + " NO No mailbox selected", ct); break; }
                         await ExpungeAsync(tag, sel, auth!, s, ct);
                         break;
                     case "SEARCH":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         if (sel == null) { await s.WriteLineAsync(tag + " NO No mailbox selected", ct); break; }
                         await SearchAsync(tag, arg, false, sel, s, ct);
                         break;
                     case "APPEND":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         await AppendAsync(tag, arg, auth!, s, ct);
                         break;
                     case "SUBSCRIBE":
@@ -176,10 +176,16 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
                         await s.WriteLineAsync(tag + " OK " + cmd + " completed", ct);
                         break;
                     case "CREATE":
-                        if (Guard(auth, tag, s, ct)) break;
+                        if (await Guard(auth, tag, s, ct)) break;
                         await CreateFolderAsync(tag, arg, auth!, s, ct);
                         break;
                     case "CLOSE":
+                        // CLOSE removes the deleted messages of a read-write folder, with no
+                        // untagged EXPUNGE replies.
+                        if (sel != null && auth != null && !sel.ReadOnly)
+                            foreach (var m in sel.Messages.Where(x => x.Deleted))
+                                if (m.NoticeId != null) Ctx.Notices.Remove(m.NoticeId);
+                                else await Ctx.Graph.DeleteAsync(m.Id, Shared(auth), ct);
                         sel = null;
                         await s.WriteLineAsync(tag + " OK CLOSE completed", ct);
                         break;
@@ -261,10 +267,10 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
         return mb;
     }
 
-    private static bool Guard(Mailbox? auth, string tag, LineStream s, CancellationToken ct)
+    private static async Task<bool> Guard(Mailbox? auth, string tag, LineStream s, CancellationToken ct)
     {
         if (auth != null) return false;
-        s.WriteLineAsync(tag + " NO Not authenticated", ct);
+        await s.WriteLineAsync(tag + " NO Not authenticated", ct);
         return true;
     }
 
@@ -651,7 +657,7 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
             case "SEARCH": await SearchAsync(tag, rest, true, sel, s, ct); break;
             case "COPY": await CopyMoveAsync(tag, rest, false, true, sel, mb, s, ct); break;
             case "MOVE": await CopyMoveAsync(tag, rest, true, true, sel, mb, s, ct); break;
-            case "EXPUNGE": await ExpungeAsync(tag, sel, mb, s, ct); break;
+            case "EXPUNGE": await ExpungeAsync(tag, sel, mb, s, ct, rest); break;
             default: await s.WriteLineAsync(tag + " BAD Unknown UID command", ct); break;
         }
     }
@@ -749,7 +755,9 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
         string rest = parts[1].Trim();
         bool silent = rest.Contains(".SILENT", StringComparison.OrdinalIgnoreCase);
         char op = rest.StartsWith('+') ? '+' : rest.StartsWith('-') ? '-' : '=';
-        string flagSpec = rest[(rest.IndexOf('(') + 1)..rest.LastIndexOf(')')];
+        // A single flag may come without parentheses: "+FLAGS \Deleted".
+        int open = rest.IndexOf('(');
+        string flagSpec = open >= 0 ? rest[(open + 1)..rest.LastIndexOf(')')] : rest[(rest.IndexOf(' ') + 1)..];
         var flags = flagSpec.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(f => f.ToLowerInvariant()).ToHashSet();
         OutageReason? failed = null;
 
@@ -1069,9 +1077,11 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
         await s.WriteLineAsync(tag + " OK " + (move ? "MOVE" : "COPY") + " completed", ct);
     }
 
-    private async Task ExpungeAsync(string tag, FolderState sel, Mailbox mb, LineStream s, CancellationToken ct)
+    private async Task ExpungeAsync(string tag, FolderState sel, Mailbox mb, LineStream s, CancellationToken ct, string? uidSet = null)
     {
-        var doomed = sel.Messages.Where(m => m.Deleted).ToList();
+        // UID EXPUNGE (UIDPLUS) removes only the deleted messages within its UID set.
+        var inSet = uidSet == null ? null : Select(sel, uidSet, true).Select(x => x.m).ToHashSet();
+        var doomed = sel.Messages.Where(m => m.Deleted && (inSet == null || inSet.Contains(m))).ToList();
         var removed = new List<Msg>();
         OutageReason? failed = null;
         foreach (var m in doomed)
@@ -1105,13 +1115,17 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
         if (it == "RFC822") return ("RFC822", mime);
         if (it == "RFC822.HEADER") return ("RFC822.HEADER", HeaderBytes(mime));
         if (it == "RFC822.TEXT") return ("RFC822.TEXT", TextBytes(mime));
-        byte[] data = su switch
+        // A numbered part ("2", "1.3.MIME", "2.HEADER") is served from that part's own bytes.
+        var num = Regex.Match(su, @"^\d+(\.\d+)*");
+        string rest = num.Success ? su[num.Length..].TrimStart('.') : su;
+        byte[] src = num.Success ? PartBytes(mime, num.Value, rest == "MIME") : mime;
+        byte[] data = rest switch
         {
-            "" => mime,
-            "HEADER" => HeaderBytes(mime),
-            "TEXT" => TextBytes(mime),
-            _ when su.StartsWith("HEADER.FIELDS") => HeaderFields(mime, spec),
-            _ => mime
+            "" or "MIME" => src,
+            "HEADER" => HeaderBytes(src),
+            "TEXT" => TextBytes(src),
+            _ when rest.StartsWith("HEADER.FIELDS") => HeaderFields(src, spec, rest.StartsWith("HEADER.FIELDS.NOT")),
+            _ => src
         };
         string label = "BODY[" + spec + "]";
         // partial fetch <start.count>
@@ -1144,22 +1158,51 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
         return b < mime.Length ? mime[b..] : [];
     }
 
-    private static byte[] HeaderFields(byte[] mime, string section)
+    /// <summary>
+    /// The body of a numbered part as it stands in the message, or its MIME header; inside a
+    /// message/rfc822 part the numbers go on in the enclosed message. Empty when there is no such part.
+    /// </summary>
+    private static byte[] PartBytes(byte[] mime, string path, bool header)
+    {
+        try
+        {
+            using var ms = new MemoryStream(mime);
+            MimeEntity? cur = MimeMessage.Load(ms).Body;
+            var steps = path.Split('.');
+            for (int k = 0; k < steps.Length && cur != null; k++)
+            {
+                if (k > 0 && cur is MessagePart inner) cur = inner.Message?.Body;
+                int i = int.Parse(steps[k]) - 1;
+                cur = cur is Multipart mp ? (i < mp.Count ? mp[i] : null) : i == 0 ? cur : null;
+            }
+            if (cur == null) return [];
+            var fo = FormatOptions.Default.Clone();
+            fo.NewLineFormat = NewLineFormat.Dos;
+            using var outMs = new MemoryStream();
+            if (header) { cur.Headers.WriteTo(fo, outMs); outMs.Write("\r\n"u8); }
+            else cur.WriteTo(fo, outMs, contentOnly: true);
+            return outMs.ToArray();
+        }
+        catch { return []; }
+    }
+
+    private static byte[] HeaderFields(byte[] mime, string section, bool not)
     {
         int b = section.IndexOf('(');
         int e = section.LastIndexOf(')');
         var names = b < 0 || e <= b ? new HashSet<string>() :
             section[(b + 1)..e].Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => x.ToLowerInvariant()).ToHashSet();
-        string header = Encoding.ASCII.GetString(HeaderBytes(mime));
+        // Latin-1 keeps 8-bit header bytes as they are.
+        string header = Encoding.Latin1.GetString(HeaderBytes(mime));
         var sb = new StringBuilder();
         foreach (string line in SplitHeaderLines(header))
         {
             int colon = line.IndexOf(':');
-            if (colon > 0 && names.Contains(line[..colon].Trim().ToLowerInvariant()))
+            if (colon > 0 && names.Contains(line[..colon].Trim().ToLowerInvariant()) != not)
                 sb.Append(line).Append("\r\n");
         }
         sb.Append("\r\n");
-        return Encoding.ASCII.GetBytes(sb.ToString());
+        return Encoding.Latin1.GetBytes(sb.ToString());
     }
 
     private static IEnumerable<string> SplitHeaderLines(string header)
@@ -1190,9 +1233,12 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
                    Addr(msg.Sender != null ? new[] { msg.Sender } : msg.From.Mailboxes) + " " +
                    Addr(msg.ReplyTo.Mailboxes.Any() ? msg.ReplyTo.Mailboxes : msg.From.Mailboxes) + " " +
                    Addr(msg.To.Mailboxes) + " " + Addr(msg.Cc.Mailboxes) + " " + Addr(msg.Bcc.Mailboxes) + " " +
-                   Str(msg.InReplyTo) + " " + Str(msg.MessageId) + ")";
+                   Id(msg.InReplyTo) + " " + Id(msg.MessageId) + ")";
         }
         catch { return "NIL"; }
+
+        // MimeKit gives message ids without their angle brackets; the envelope carries them.
+        static string Id(string? id) => id == null ? "NIL" : Str("<" + id + ">");
 
         static string Addr(IEnumerable<MimeKit.InternetAddress> a)
         {
@@ -1270,7 +1316,7 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
         if (entity is MimePart mpp && mpp.Content != null)
         {
             using var ms = new MemoryStream();
-            mpp.Content.DecodeTo(ms);
+            mpp.Content.WriteTo(ms); // the size and lines of the encoded body, as it is sent
             size = ms.Length;
             if (ct.MediaType.Equals("text", StringComparison.OrdinalIgnoreCase))
             {

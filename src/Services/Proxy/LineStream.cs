@@ -112,6 +112,7 @@ public sealed class LineStream : IAsyncDisposable
     {
         using var line = new MemoryStream();      // one line at a time, reused
         long total = 0;
+        bool afterCrlf = true;                     // the DATA command line ended with CRLF
 
         while (true)
         {
@@ -136,9 +137,12 @@ public sealed class LineStream : IAsyncDisposable
             _start = nl + 1;
             // word is a view into the line buffer and is only valid until SetLength(0) below.
             var word = line.GetBuffer().AsSpan(0, (int)line.Length);
-            if (word.Length > 0 && word[^1] == '\r') word = word[..^1];
+            bool crlf = word.Length > 0 && word[^1] == '\r';
+            if (crlf) word = word[..^1];
 
-            if (word.Length == 1 && word[0] == '.') return true;   // the terminating line
+            // Only CRLF "." CRLF ends the data; a dot between bare line feeds is body text.
+            if (word.Length == 1 && word[0] == '.' && crlf && afterCrlf) return true;   // the terminating line
+            afterCrlf = crlf;
             if (word.Length > 0 && word[0] == '.') word = word[1..]; // remove the stuffing
 
             // The +2 counts the CRLF that is written back. For example, "abc" adds 5. The

@@ -75,7 +75,7 @@ public sealed class OutboundQueue
             }
             // The .eml is complete before its .json exists; Load drops any .json without an .eml
             // and any .eml without a .json.
-            SaveMeta(item);
+            SaveMeta(item, mustWrite: true);
         }
         catch (Exception ex)
         {
@@ -94,7 +94,7 @@ public sealed class OutboundQueue
     /// <summary>
     /// Stop first, so restarting never leaves two loops draining the same list.
     /// </summary>
-    public void Start() { Stop(); Load(); _cts = new CancellationTokenSource(); _ = Task.Run(() => LoopAsync(_cts.Token)); }
+    public void Start() { Stop(); Load(); var cts = _cts = new CancellationTokenSource(); _ = Task.Run(() => LoopAsync(cts.Token)); }
     public void Stop() { try { _cts?.Cancel(); } catch { } _cts = null; }
     /// <summary>The mail service is reachable again — try queued mail now instead of waiting for the current back-off.</summary>
     public void Kick()
@@ -214,23 +214,25 @@ public sealed class OutboundQueue
     private void Fail(Item it, string eml, string why)
     {
         lock (_gate) _items.Remove(it);
+        string kept = $"Saved to outbox\\failed\\{it.Id}.eml.";
         try
         {
             Directory.CreateDirectory(FailedDir);
             File.Move(eml, Path.Combine(FailedDir, it.Id + ".eml"), overwrite: true);
             File.Delete(Path.Combine(Dir, it.Id + ".json"));
         }
-        catch { }
-        AppLogger.Error($"[QUEUE] {it.Ip} → {it.Sender}: message NOT delivered ({why}). Saved to outbox\\failed\\{it.Id}.eml.");
+        catch (Exception ex) { kept = $"It stays in the outbox, the move to outbox\\failed failed: {ex.Message}"; }
+        AppLogger.Error($"[QUEUE] {it.Ip} → {it.Sender}: message NOT delivered ({why}). {kept}");
         if (it.Source == "RELAY") _report(new RelayEvent(DateTime.Now, it.Ip, RelayResult.Error, "from queue: " + why));
         if (it.Notify) _notices.Failed(it.Sender, it.Subject, it.Created.ToLocalTime(), why);
         if (!HasPending(it.Sender)) _notices.QueueEmptied(it.Sender);
         Changed?.Invoke();
     }
-    private static void SaveMeta(Item it)
+    private static void SaveMeta(Item it, bool mustWrite = false)
     {
-        // Write errors are ignored; the item still runs from memory until the next Load.
-        try { File.WriteAllText(Path.Combine(Dir, it.Id + ".json"), JsonSerializer.Serialize(it)); } catch { }
+        // Write errors on updates are ignored; the item still runs from memory until the next
+        // Load. A new item's first write must succeed, or Load would drop its .eml.
+        try { File.WriteAllText(Path.Combine(Dir, it.Id + ".json"), JsonSerializer.Serialize(it)); } catch when (!mustWrite) { }
     }
     /// <summary>
     /// 45 s gives "45 s", 0.3 s gives "1 s", 90 s gives "1 min 30 s".

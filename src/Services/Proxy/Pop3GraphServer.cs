@@ -65,6 +65,7 @@ public sealed class Pop3GraphServer : ProxyListener
         async Task<bool> Have()
         {
             // Checked on every mailbox command, since sign-in can end mid-session.
+            if (mb == null) { await s.WriteLineAsync("-ERR log in with USER and PASS first", cts.Token); return false; }
             if (Ctx.IsSignedIn) return true;
             await FailSignedOut(s);
             return false;
@@ -104,8 +105,10 @@ public sealed class Pop3GraphServer : ProxyListener
                         break;
                     case "QUIT":
                         // Deletion happens only on QUIT; a dropped connection leaves all mail in
-                        // place, and single delete failures are ignored.
-                        if (loaded) foreach (var it in items.Where(x => x.Deleted)) try { await Ctx.Graph.DeleteAsync(it.Id, shared, cts.Token); } catch { }
+                        // place, and single delete failures are ignored. Notices are local.
+                        if (loaded) foreach (var it in items.Where(x => x.Deleted))
+                            if (it.NoticeId is { } nid) Ctx.Notices.Remove(nid);
+                            else try { await Ctx.Graph.DeleteAsync(it.Id, shared, cts.Token); } catch { }
                         await s.WriteLineAsync("+OK bye", cts.Token);
                         return;
                     case "NOOP":

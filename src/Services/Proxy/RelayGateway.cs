@@ -160,8 +160,9 @@ public sealed class RelayPolicy
 	public void Disconnected(string ip)
 	{
 		if (!_devices.TryGetValue(Key(ip), out var d)) return;
-		// Extra disconnects are clamped back to zero rather than left negative.
-		if (Interlocked.Decrement(ref d.ActiveCount) < 0) Interlocked.Exchange(ref d.ActiveCount, 0);
+		// An extra disconnect undoes its own decrement rather than leaving the count negative, and
+		// keeps a concurrent connect's increment.
+		if (Interlocked.Decrement(ref d.ActiveCount) < 0) Interlocked.Increment(ref d.ActiveCount);
 		d.LastSeen = DateTime.Now;
 		DevicesChanged?.Invoke();
 	}

@@ -7,7 +7,7 @@ internal static class SaslXoauth2
 {
     /// <summary>Builds the client's initial response in the XOAUTH2 encoding.</summary>
     public static string Encode(string user, string accessToken)
-        => Convert.ToBase64String(Encoding.UTF8.GetBytes($"user={user}\x01auth=Bearer {accessToken}\x01\x01"));
+        => Convert.ToBase64String(Encoding.UTF8.GetBytes($"user={user}\u0001auth=Bearer {accessToken}\u0001\u0001"));
 
     /// <summary>The challenge line's base64 payload is a JSON hint, not the final answer — only extracted here for
     /// error-detail logging, never for building a response.</summary>

@@ -77,12 +77,13 @@ public sealed class UidStore
 
     public void Save()
     {
-        string json;
         // The map is serialized under the gate and written outside it, so assignments are not
-        // blocked by disk I/O.
-        lock (_gate) { if (!_dirty) return; json = JsonSerializer.Serialize(_data); _dirty = false; }
-        lock (_path) // one file per folder; the lock guards against concurrent writes
+        // blocked by disk I/O. One file per folder: the outer lock keeps each snapshot and its
+        // write together, so an older snapshot never lands after a newer one.
+        lock (_path)
         {
+            string json;
+            lock (_gate) { if (!_dirty) return; json = JsonSerializer.Serialize(_data); _dirty = false; }
             try { File.WriteAllText(_path, json); }
             catch (Exception ex) { AppLogger.Debug("[IMAP] uidmap save: " + ex.Message); lock (_gate) _dirty = true; }
         }
