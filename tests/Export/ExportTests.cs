@@ -55,6 +55,13 @@ public sealed class ExportTests : IDisposable
         foreach (var l in expected.Values)   // mbox ends each message with a line break
             for (int i = 0; i < l.Count; i++) if (l[i][^1] != '\n') l[i] = [.. l[i], 13, 10];
         AssertTree(expected, Written(ExportFormat.Mbox));
+
+        // A dotted folder name that flattens like Projects/2024 keeps a file of its own.
+        _graph.AddMessage(Owner, _graph.AddFolder(Owner, "Projects.2024"), Mime("Dotted", "Four.\r\n"));
+        await Run(ExportFormat.Mbox);
+        var all = string.Concat(Directory.GetFiles(root).Select(File.ReadAllText));
+        Assert.Contains("Subject: Plan", all);
+        Assert.Contains("Subject: Dotted", all);
     }
 
     [Fact]

@@ -78,9 +78,13 @@ public sealed class FileTreeExporter
     {
         string root = Path.Combine(destDir, Safe(addr) + "_mbox");
         Directory.CreateDirectory(root);
+        // "A.B" and A/B flatten to the same name; the later folder gets "A.B_2" so neither file
+        // truncates the other.
+        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         return await WalkAsync(addr, shared, progress, ct,
             (_, rel, _) => { string leaf = rel.Replace(Path.DirectorySeparatorChar, '.'); if (leaf.Length == 0) leaf = "mail";
-                     return new FileStream(Path.Combine(root, leaf + ".mbox"), FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true); },
+                     string file = leaf; for (int n = 2; !used.Add(file); n++) file = $"{leaf}_{n}";
+                     return new FileStream(Path.Combine(root, file + ".mbox"), FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true); },
             async (fs, mime, _, _, from, date) =>
             {
                 var stream = (FileStream)fs;
