@@ -136,7 +136,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         InitRelayControls();
         // Аккаунт сменился: прокси перечитал конфиг, а список ящиков окно показывает само —
         // без этого остались бы ящики прежней учётки.
-        A.Proxy.AccountSwitched += () => Dispatcher.InvokeAsync(() =>
+        // Like the logger event, it is removed on Closed, so the proxy does not keep a closed
+        // window alive.
+        Action onSwitched = () => Dispatcher.InvokeAsync(() =>
         {
             InitRelayControls();
             // Результаты прошлого самотеста относятся к прежней учётке.
@@ -147,6 +149,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             }
             RefreshView();
         });
+        A.Proxy.AccountSwitched += onSwitched;
+        Closed += (_, _) => A.Proxy.AccountSwitched -= onSwitched;
         // The access controls are loaded before polling starts, because the poll reads the scope
         // selection to decide which ports are exposed.
         InitAccessControls();

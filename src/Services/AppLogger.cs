@@ -165,8 +165,9 @@ public static class AppLogger
                 Directory.CreateDirectory(Dir);
                 if (!File.Exists(LogPath)) File.WriteAllText(LogPath, "");
             }
-            // Outside the lock; UseShellExecute opens the file with its associated editor.
-            Process.Start(new ProcessStartInfo(LogPath) { UseShellExecute = true });
+            // Outside the lock; UseShellExecute opens the file with its associated editor. The
+            // process object is only a handle to the editor and is released at once.
+            Process.Start(new ProcessStartInfo(LogPath) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) { Warn("Could not open log: " + ex.Message); }
     }

@@ -61,6 +61,8 @@ public static class IconResources
             using var icon = Icon.FromHandle(handle);
             var clone = (Icon)icon.Clone();
             DestroyIcon(handle);
+            // The colour icon was loaded for this call only; the shared stock icon stays.
+            if (!ReferenceEquals(src, SystemIcons.Application)) src.Dispose();
             return clone;
         }
         catch

@@ -216,9 +216,11 @@ public sealed class SelfTest
         }
     }
 
-    /// <summary>The last quoted string of a LIST response line (the folder's name).</summary>
+    /// <summary>The folder name of a LIST response line: its last quoted string, or its last word when unquoted.</summary>
     private static string? LastQuoted(string line)
     {
+        // A name sent as an atom (`* LIST (\Sent) "/" Sent`) is the last word.
+        if (!line.EndsWith('"')) return line[(line.LastIndexOf(' ') + 1)..];
         int end = line.LastIndexOf('"');
         if (end <= 0) return null;
         // For `* LIST (\HasNoChildren \Sent) "/" "Sent Items"` this yields "Sent Items". It
@@ -328,20 +330,25 @@ public sealed class SelfTest
     private async Task<Conn> ConnectAsync(int port, CancellationToken ct)
     {
         var tcp = new TcpClient();
-        using (var cts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+        // Until a Conn owns the client, a failed connect or handshake disposes it here.
+        try
         {
-            // Connecting gives up after 10 seconds.
-            cts.CancelAfter(TimeSpan.FromSeconds(10));
-            await tcp.ConnectAsync("127.0.0.1", port, cts.Token);
+            using (var cts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            {
+                // Connecting gives up after 10 seconds.
+                cts.CancelAfter(TimeSpan.FromSeconds(10));
+                await tcp.ConnectAsync("127.0.0.1", port, cts.Token);
+            }
+            Stream stream = tcp.GetStream();
+            if (_cfg.UseTls)
+            {
+                var ssl = new SslStream(stream, false, (_, _, _, _) => true);
+                await ssl.AuthenticateAsClientAsync("localhost");
+                stream = ssl;
+            }
+            return new Conn(tcp, stream);
         }
-        Stream stream = tcp.GetStream();
-        if (_cfg.UseTls)
-        {
-            var ssl = new SslStream(stream, false, (_, _, _, _) => true);
-            await ssl.AuthenticateAsClientAsync("localhost");
-            stream = ssl;
-        }
-        return new Conn(tcp, stream);
+        catch { tcp.Dispose(); throw; }
     }
 
     private sealed class Conn : IAsyncDisposable
