@@ -558,7 +558,7 @@ public sealed class MailProxyHost : Proxy.IProxyContext
         Relay.ApplyRemote(s.RelayRunning,
             s.RelayBindings.Select(b => (b.Ip, b.Port, b.Error)),
             s.RelayFailed.Select(b => (b.Ip, b.Port, b.Error)),
-            s.RelayDevices.Select(d => ObsaRex.Services.Proxy.RelayPolicy.RemoteDevice(
+            s.RelayDevices.Select(d => RelayPolicy.RemoteDevice(
                 d.Ip, d.Name, d.Active, d.LastSeen, d.Problem, d.Rejected)));
         foreach (var a in s.Activity)
         {

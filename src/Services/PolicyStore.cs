@@ -15,10 +15,10 @@ namespace ObsaRex.Services;
 /// Autostart          DWORD/Int  1 / 0          launch with Windows
 /// Language           Str        auto | one of the supported languages
 /// Theme              Str        System | Light | Dark
-/// AccessScope        Str        Local | Network
+/// AccessScope        Str        Local | Lan | AllowList
 /// AllowedIps         Str / List IP or CIDR entries (comma/semicolon-separated, or a REG_MULTI_SZ)
 /// AllowedTenants     Str / List which tenants (IDs or domains) may sign into the proxy; unset = any
-/// DisableGateway     DWORD/Int  1 / 0          the HTTP API is administratively disabled
+/// DisableGateway     DWORD/Int  1 / 0          the SMTP relay gateway is administratively disabled
 /// DisableExport      DWORD/Int  1 / 0          mailbox export is administratively disabled
 /// SharedMailboxes    Multi-string / ";"-separated   address list: every address gets a shared-mailbox tile
 ///                    for users who can open it

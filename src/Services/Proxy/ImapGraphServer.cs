@@ -53,8 +53,7 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(appCt);
         cts.CancelAfter(Idle);
         var ct = cts.Token;
-        Stream raw = await OpenClientStreamAsync(client, ct);
-        var s = new LineStream(raw);
+        var s = new LineStream(await OpenClientStreamAsync(client, ct));
         await s.WriteLineAsync("* OK [CAPABILITY " + Capabilities + "] ObsaRex IMAP ready", ct);
 
         Mailbox? auth = null;
@@ -913,7 +912,7 @@ public sealed class ImapGraphServer(IProxyContext ctx) : ProxyListener(ctx)
                 if (key.Length > 0 && key.All(ch => char.IsDigit(ch) || ch == ':' || ch == ',' || ch == '*'))
                 {
                     var ranges = ParseSet(key, (uint)sel.Messages.Count);
-                    return (_, q) => ranges.Any(r => q >= (long)r.lo && q <= (long)r.hi);
+                    return (_, q) => ranges.Any(r => q >= r.lo && q <= r.hi);
                 }
                 throw new NotSupportedException(key.ToUpperInvariant());
         }

@@ -54,7 +54,7 @@ public sealed class LineStream : IAsyncDisposable
         {
             for (int i = _start; i < _end; i++)
             {
-                if (_buf[i] == (byte)'\n')
+                if (_buf[i] == '\n')
                 {
                     line.Write(_buf, _start, i - _start);
                     _start = i + 1;
@@ -135,23 +135,23 @@ public sealed class LineStream : IAsyncDisposable
             // The line buffer is reused - no per-line allocation and no string conversion at all.
             line.Write(_buf, _start, nl - _start);
             _start = nl + 1;
-            // word is a view into the line buffer and is only valid until SetLength(0) below.
-            var word = line.GetBuffer().AsSpan(0, (int)line.Length);
-            bool crlf = word.Length > 0 && word[^1] == '\r';
-            if (crlf) word = word[..^1];
+            // content is a view into the line buffer and is only valid until SetLength(0) below.
+            var content = line.GetBuffer().AsSpan(0, (int)line.Length);
+            bool crlf = content.Length > 0 && content[^1] == '\r';
+            if (crlf) content = content[..^1];
 
             // Only CRLF "." CRLF ends the data; a dot between bare line feeds is body text.
-            if (word.Length == 1 && word[0] == '.' && crlf && afterCrlf) return true;   // the terminating line
+            if (content.Length == 1 && content[0] == '.' && crlf && afterCrlf) return true;   // the terminating line
             afterCrlf = crlf;
-            if (word.Length > 0 && word[0] == '.') word = word[1..]; // remove the stuffing
+            if (content.Length > 0 && content[0] == '.') content = content[1..]; // remove the stuffing
 
             // The +2 counts the CRLF that is written back. For example, "abc" adds 5. The
             // terminator line is never counted.
-            total += word.Length + 2;
+            total += content.Length + 2;
             if (total > maxBytes) spool.TooBig = true;
             if (!spool.TooBig)
             {
-                spool.Write(word);
+                spool.Write(content);
                 spool.Write("\r\n"u8);
             }
             // With TooBig we keep reading until the terminator - only then is the protocol at ease again.

@@ -145,10 +145,10 @@ public sealed class MessageSpool : IDisposable
 
         // Duplicate recipients collapse regardless of case. With nothing left over, no Bcc header
         // is added.
-        var cc = rcpt.Where(a => !visible.Contains(a)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var bcc = rcpt.Where(a => !visible.Contains(a)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // This is inserted after From, so the result starts with Bcc, then From, then the original
         // fields.
-        if (cc.Count > 0) lines.Insert(0, "Bcc: " + string.Join(", ", cc));
+        if (bcc.Count > 0) lines.Insert(0, "Bcc: " + string.Join(", ", bcc));
 
         return Latin1.GetBytes(string.Join("\r\n", lines) + "\r\n");
     }

@@ -98,7 +98,7 @@ public sealed class Pop3GraphServer : ProxyListener
                             await s.WriteLineAsync(alias, cts.Token);
                             break;
                         }
-                        var sess = ParseLogin(user, arg);
+                        var sess = TryLogin(user, arg);
                         if (sess == null) { await s.WriteLineAsync("-ERR authentication failed", cts.Token); break; }
                         mb = sess.Value.Mailbox; shared = sess.Value.Shared;
                         await s.WriteLineAsync("+OK mailbox ready", cts.Token);
@@ -169,7 +169,7 @@ public sealed class Pop3GraphServer : ProxyListener
                     case "TOP":
                         if (!await Have()) break;
                         await RequireLoad();
-                        string? topArg2 = null;
+                        string? topLines = null;
                         int n;
                         if (cmd == "RETR") { n = int.TryParse(arg, out var r) ? r : -1; }
                         else
@@ -178,14 +178,14 @@ public sealed class Pop3GraphServer : ProxyListener
                             // TOP needs both a message number and a line count, otherwise it is
                             // answered as "no such message".
                             n = p2.Length >= 2 && int.TryParse(p2[0], out var r2) ? r2 : -1;
-                            topArg2 = p2.Length >= 2 && int.TryParse(p2[1], out _) ? p2[1] : null;
+                            topLines = p2.Length >= 2 && int.TryParse(p2[1], out _) ? p2[1] : null;
                         }
                         // Numbers are 1-based, and messages marked deleted count as absent.
                         if (n < 1 || n > items.Count || items[n - 1].Deleted) { await s.WriteLineAsync("-ERR no such message", cts.Token); break; }
                         {
                         var it = items[n - 1];
                         var mime = await GetMime(it);
-                        if (cmd == "TOP") mime = TopOf(mime, int.TryParse(topArg2 ?? "0", out var tl) ? Math.Max(0, tl) : 0);
+                        if (cmd == "TOP") mime = TopOf(mime, int.TryParse(topLines ?? "0", out var tl) ? Math.Max(0, tl) : 0);
                         // The octet count is taken before dot-stuffing.
                         await s.WriteLineAsync($"+OK {mime.Length} octets", cts.Token);
                         await WriteMultilineAsync(s.Inner, mime, cts.Token);
@@ -271,7 +271,7 @@ public sealed class Pop3GraphServer : ProxyListener
     }
 
     /// <summary>The mailbox the USER/PASS pair opens, and its address when it is a shared one ("" for the own mailbox).</summary>
-    private (Mailbox Mailbox, string Shared)? ParseLogin(string? user, string password)
+    private (Mailbox Mailbox, string Shared)? TryLogin(string? user, string password)
     {
         var mb = user is null ? null : Ctx.ValidateLocal(user, password);
         if (mb == null)

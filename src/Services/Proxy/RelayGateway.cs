@@ -209,8 +209,8 @@ public sealed class RelayPolicy
 
 	private const int MaxDevices = 50;
 
-	private ObsaRex.Models.Mailbox? _default;
-	private IReadOnlyList<ObsaRex.Models.Mailbox> _senders = [];
+	private Mailbox? _default;
+	private IReadOnlyList<Mailbox> _senders = [];
 	private IReadOnlyList<string> _allow = [];
 
 	/// <summary>

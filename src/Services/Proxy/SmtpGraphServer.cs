@@ -250,8 +250,7 @@ public sealed class SmtpGraphServer : ProxyListener
         var target = new QueueTarget(mailbox.Address, actingAs, "SMTP", rcpt.Count, true, subject);
         // The check happens before any Graph call, so a message that has to wait never starts a
         // send.
-        OutageReason? wait = Wait(mailbox.Address, actingAs);
-        if (wait is { } waitReason) return await QueueAsync(sendHeader, spool, bodyStart, target, waitReason, s, ct);
+        if (Wait(mailbox.Address, actingAs) is { } waitReason) return await QueueAsync(sendHeader, spool, bodyStart, target, waitReason, s, ct);
         try
         {
             await Ctx.Graph.SendMimeAsync(sendHeader, () => spool.OpenFrom(bodyStart), actingAs, ct,
@@ -306,8 +305,7 @@ public sealed class SmtpGraphServer : ProxyListener
         // Relay entries carry the device IP as their source, and have no notification and no
         // subject.
         var target = new QueueTarget(mailbox.Address, actingAs, ip, rcpt.Count, false, "");
-        OutageReason? wait = Wait(mailbox.Address, actingAs);
-        if (wait is { } waitReason) return await QueueAsync(sendHeader, spool, bodyStart, target, waitReason, s, ct);
+        if (Wait(mailbox.Address, actingAs) is { } waitReason) return await QueueAsync(sendHeader, spool, bodyStart, target, waitReason, s, ct);
         try
         {
             await Ctx.Graph.SendMimeAsync(sendHeader, () => spool.OpenFrom(bodyStart), actingAs, ct,
@@ -350,18 +348,18 @@ public sealed class SmtpGraphServer : ProxyListener
     private async Task<bool> QueueAsync(byte[] header, MessageSpool spool, long bodyStart,
         QueueTarget t, OutageReason why, LineStream s, CancellationToken ct)
     {
-        // Notify is false only for relay deliveries, so "first" marks a relay delivery here.
-        bool first = !t.Notify; // relay deliveries (no notification) are reported to the relay log
+        // Notify is false only for relay deliveries, which are reported to the relay log.
+        bool isRelay = !t.Notify;
         using Stream body = spool.OpenFrom(bodyStart);
         if (!Ctx.Outbox.TryEnqueue(header, body, t.Sender, t.Shared != null, t.Source, t.Recipients,
                 why.ToString(), why, t.Notify, t.Subject))
         {
             // Relay is non-null here because only TryRelayAsync builds targets with Notify false.
-            if (first) Relay!.Report(new RelayEvent(DateTime.Now, t.Source, RelayResult.Error, "queue is full"));
+            if (isRelay) Relay!.Report(new RelayEvent(DateTime.Now, t.Source, RelayResult.Error, "queue is full"));
             await s.WriteLineAsync("451 4.3.1 ObsaRex: send queue is full, try again later.", ct);
             return false;
         }
-        if (first) Relay!.Report(new RelayEvent(DateTime.Now, t.Source, RelayResult.Queued, $"{t.Sender}: {why}"));
+        if (isRelay) Relay!.Report(new RelayEvent(DateTime.Now, t.Source, RelayResult.Queued, $"{t.Sender}: {why}"));
         await s.WriteLineAsync("250 2.0.0 Queued: " + Failure.ClientText(why) + " The message will be sent automatically.", ct);
         return true;
     }
