@@ -1,15 +1,15 @@
 // Stand-in for Microsoft Graph (the mail part of v1.0), which is a server that can't be had here:
 // tests point GraphMailService at BaseUrl instead of https://graph.microsoft.com/v1.0.
-// It holds mailboxes in memory and answers the requests GraphMailService sends (see
-// ../../../shared/ENGINE.md 1.2) from what it holds: folders, messages as MIME, paging by
-// @odata.nextLink, sendMail delivery, moves, copies, flags and Graph's error bodies.
+// It holds mailboxes in memory and answers the requests GraphMailService sends from what it
+// holds: folders, messages as MIME, paging by @odata.nextLink, sendMail delivery, moves, copies,
+// flags and Graph's error bodies.
 //
 // Tokens: the bearer token IS the caller's address. A token that names no mailbox held here is
 // 401. "/me" is the caller's mailbox; "/users/{address}" is that mailbox, opened by its owner or
 // by an address granted access with Grant (else 403 ErrorAccessDenied; unknown address 404).
 //
 // Not Graph: ids are random base64url strings; $orderby sorts by receivedDateTime only; $filter,
-// $search and JSON message bodies are not served (400). Messages created in a folder (#2) are
+// $search and JSON message bodies are not served (400). Messages created in a folder are
 // drafts, as in Graph. With the Prefer IdType="ImmutableId" header (GraphMailService always sends
 // it) a move keeps the message id; without it the id changes, as in Graph.
 //

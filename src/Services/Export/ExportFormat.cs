@@ -1,5 +1,3 @@
-using ObsaRex.Services.Export;
-
 namespace ObsaRex.Services.Export;
 
 /// <summary>Selects both the export pipeline and the file-naming/separator style.</summary>

@@ -59,7 +59,7 @@ public sealed class FileTreeExporter
                 {
                     // The .eml is the MIME exactly as fetched.
                     await File.WriteAllBytesAsync(file, mime, ct);
-                    return (long)mime.Length;
+                    return mime.Length;
                 }
                 // EML -> MSG via MsgKit's stream overload; size is taken from the closed file.
                 using (var src = new MemoryStream(mime, writable: false))
@@ -67,8 +67,7 @@ public sealed class FileTreeExporter
                     Converter.ConvertEmlToMsg(src, dst);
                 // Converter output differs in size from the MIME, so the byte count is read from
                 // the file after the using blocks have closed it.
-                var fi = new FileInfo(file);
-                return fi.Length;
+                return new FileInfo(file).Length;
             },
             _ => { });
     }

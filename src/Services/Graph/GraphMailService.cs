@@ -68,13 +68,13 @@ public sealed class GraphMailService
     public Task SendMimeAsync(byte[] header, Func<Stream> openBody, string? sharedAddress, CancellationToken ct, TimeSpan? maxWait = null) =>
         SendMimeAsync(() => new Base64Content(new ConcatStream(new MemoryStream(header, writable: false), openBody())), sharedAddress, ct, maxWait);
 
-    private async Task SendMimeAsync(Func<System.Net.Http.HttpContent> content, string? shared, CancellationToken ct, TimeSpan? maxWait = null)
+    private async Task SendMimeAsync(Func<HttpContent> content, string? shared, CancellationToken ct, TimeSpan? maxWait = null)
     {
         // maxWait lets a send use its own retry budget instead of the 90 s default.
         using var resp = await SendRawAsync(
             () => new HttpRequestMessage(HttpMethod.Post, AuthService.GraphBase + Root(shared) + "/sendMail") { Content = content() },
             shared, ct, maxWait);
-        if (!resp.IsSuccessStatusCode) { var status = resp.StatusCode; var err = await resp.Content.ReadAsStringAsync(ct); throw GraphError(status, err); }
+        if (!resp.IsSuccessStatusCode) { var err = await resp.Content.ReadAsStringAsync(ct); throw GraphError(resp.StatusCode, err); }
     }
 
     /// <summary>Create a message in a folder from raw MIME; returns the new message id.</summary>
@@ -99,9 +99,9 @@ public sealed class GraphMailService
     {
         // Absent is "unknown", NOT zero: a folder that genuinely holds 0 messages says so with
         // totalItemCount:0 - so collapsing an omission to 0 only ever told a lie.
-        var prop = await GetJsonAsync(Root(shared) + "/mailFolders/" + folderId + "?$select=totalItemCount", shared, ct);
+        var folder = await GetJsonAsync(Root(shared) + "/mailFolders/" + folderId + "?$select=totalItemCount", shared, ct);
         // -1 means the count is unknown. Callers must not treat it as empty.
-        return prop.TryGetProperty("totalItemCount", out var c) ? c.GetInt32() : -1;
+        return folder.TryGetProperty("totalItemCount", out var c) ? c.GetInt32() : -1;
     }
 
     /// <summary>Resolve a well-known folder name (e.g. JunkEmail, DeletedItems) to the folder's id.</summary>
@@ -224,7 +224,7 @@ public sealed class GraphMailService
     {
         using var resp = await SendRawAsync(() => new HttpRequestMessage(HttpMethod.Get,
             AuthService.GraphBase + Root(shared) + "/messages/" + messageId + "/$value"), shared, ct);
-        if (!resp.IsSuccessStatusCode) { var status = resp.StatusCode; var err = await resp.Content.ReadAsStringAsync(ct); throw GraphError(status, err); }
+        if (!resp.IsSuccessStatusCode) { var err = await resp.Content.ReadAsStringAsync(ct); throw GraphError(resp.StatusCode, err); }
         return await resp.Content.ReadAsByteArrayAsync(ct);
     }
 
@@ -270,7 +270,7 @@ public sealed class GraphMailService
         {
             Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json")
         }, shared, ct);
-        if (!resp.IsSuccessStatusCode) { var status = resp.StatusCode; var err = await resp.Content.ReadAsStringAsync(ct); throw GraphError(status, err); }
+        if (!resp.IsSuccessStatusCode) { var err = await resp.Content.ReadAsStringAsync(ct); throw GraphError(resp.StatusCode, err); }
     }
 
     private async Task Authorize(HttpRequestMessage req, CancellationToken ct)
@@ -401,7 +401,7 @@ public sealed class GraphException : Exception
     /// <summary>
     /// All 5xx and 429 count as transient, which is a wider set than SendRawAsync retries on.
     /// </summary>
-    public bool IsTransient => (int)Status >= 500 || (int)Status == 429;
+    public bool IsTransient => (int)Status >= 500 || Status == HttpStatusCode.TooManyRequests;
 
     /// <summary>
     /// This matches either the service's error code or a 413 status.
