@@ -21,7 +21,7 @@ public static class ServiceClient
         try
         {
             using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
-                @"SYSTEM\CurrentControlSet\Services\ObsaRex");
+                $@"SYSTEM\CurrentControlSet\Services\{AppEnv.ServiceName}");
             // Installed only if the service key has a string ImagePath containing "ObsaRex". A
             // missing key, a non-string value or a registry error all give false.
             return key?.GetValue("ImagePath") is string p
@@ -34,7 +34,7 @@ public static class ServiceClient
     {
         try
         {
-            using var sc = new ServiceController("ObsaRex");
+            using var sc = new ServiceController(AppEnv.ServiceName);
             // Returns the status name, such as "Running". Null when the service does not exist or
             // cannot be queried.
             return sc.Status.ToString();

@@ -26,11 +26,11 @@ public sealed class ServicePipeServer
     /// </summary>
     private const int MaxRequest = 16 * 1024 * 1024;  // a config, which can carry relay messages, is far below this
 
-    /// <summary>The version a silently-installed update is waiting for a logoff to begin. Set by Program.</summary>
+    /// <summary>The version an update is being installed as, or null. Set by App.</summary>
     public Func<string?>? PendingVersion { get; set; }
 
-    /// <summary>Runs an update-catalog check now and reports the result: "unattended", "interactive"
-    /// or "unavailable". Set by Program, which owns the coordinator; a dev build leaves this unset.</summary>
+    /// <summary>Runs an update check now and reports the updater's result, or "unavailable" when
+    /// unset. Set by App, which owns the updater.</summary>
     public Func<Task<string>>? CheckUpdate { get; set; }
 
     private readonly CancellationTokenSource _cts = new();
@@ -114,8 +114,8 @@ public sealed class ServicePipeServer
                 try { who = pipe.GetImpersonationUserName(); } catch { }
                 // A connection that never sends a request must not hold its handler forever.
                 var reader = new StreamReader(pipe, Encoding.UTF8, false, 65536, leaveOpen: true);
-                using var miss = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                string? line = await reader.ReadLineAsync(miss.Token);
+                using var readTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                string? line = await reader.ReadLineAsync(readTimeout.Token);
                 // A null line means the client closed without sending. The pipe is disposed with
                 // no response.
                 if (line == null || line.Length > MaxRequest) return;

@@ -25,8 +25,7 @@ public sealed class ServiceUpdater
             TimeSpan.FromMinutes(2), TimeSpan.FromHours(1));
         // Previously installed versions remain as folders beside this one — clean them out once,
         // in the background, sparing the current version.
-        var cur = App.Version;
-        Task.Run(() => ServiceSetup.CleanupOldVersions(new[] { Current(cur) }));
+        Task.Run(() => ServiceSetup.CleanupOldVersions(new[] { Current(App.Version) }));
     }
 
     /// <summary>
@@ -75,7 +74,7 @@ public sealed class ServiceUpdater
         // Inner quotes are escaped so sc.exe receives the quoted exe path plus --service as one
         // binPath value.
         var psi = new ProcessStartInfo("sc.exe",
-            $"config ObsaRex binPath= \"{binPath.Replace("\"", "\\\"")}\"")
+            $"config {AppEnv.ServiceName} binPath= \"{binPath.Replace("\"", "\\\"")}\"")
         { UseShellExecute = false, CreateNoWindow = true };
         // If sc.exe is still running after 30 seconds, reading ExitCode throws, which also ends as
         // an error result.
