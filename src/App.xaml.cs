@@ -237,7 +237,7 @@ public partial class App : Application
         {
             // ping sends 8 echoes one second apart, which gives this process about 7 seconds to
             // exit before sc start runs.
-            Process.Start(new ProcessStartInfo("cmd.exe", "/c ping -n 8 127.0.0.1 >nul & sc start ObsaRex")
+            Process.Start(new ProcessStartInfo("cmd.exe", $"/c ping -n 8 127.0.0.1 >nul & sc start {AppEnv.ServiceName}")
             { UseShellExecute = false, CreateNoWindow = true });
         }
         catch (Exception ex) { AppLogger.Warn("[UPDATE] restart helper: " + ex.Message); }

@@ -16,7 +16,7 @@ using TextBlock = System.Windows.Controls.TextBlock;
 namespace ObsaRex {
 
 public partial class MailboxEditWindow : FluentWindow {
-    private static App A => (App)Application.Current;
+    private static App A => App.Current;
     private const string GlyphCopy = "\uE8C8";
     private const string GlyphCheck = "\uE73E";
     private const string GlyphInfo = "\uE946";
@@ -149,10 +149,10 @@ public partial class MailboxEditWindow : FluentWindow {
     }
 
     private static void FlashIcon(TextBlock icon, string? restoreBrushKey) {
-        icon.Text = "\uE73E";   // Häkchen
+        icon.Text = GlyphCheck;   // Häkchen
         icon.SetResourceReference(TextBlock.ForegroundProperty, "OkGreen");
         After(() => {
-            icon.Text = "\uE8C8";
+            icon.Text = GlyphCopy;
             // A null key clears the local value so the icon falls back to its unset foreground.
             // The address and password icons have none in XAML, while the pill icons use
             // TextMuted, hence the default.
@@ -317,7 +317,7 @@ public partial class MailboxEditWindow : FluentWindow {
         hdrTxt.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimary");
         left.Children.Add(hdrTxt);
         head.Children.Add(left);
-        var info = MakeIcon("\uE946", "Accent");
+        var info = MakeIcon(GlyphInfo, "Accent");
         Grid.SetColumn(info, 1);
         head.Children.Add(info);
         HintContent.Children.Add(head);

@@ -1354,8 +1354,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
     private void Toggle_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not ToggleButton { Tag: MailboxRowVM row }) return;
-        A.Proxy.SetEnabled(row.Mailbox, ((ToggleButton)sender).IsChecked == true);
+        if (sender is not ToggleButton { Tag: MailboxRowVM row } toggle) return;
+        A.Proxy.SetEnabled(row.Mailbox, toggle.IsChecked == true);
     }
 
     private void AddShared_Click(object sender, RoutedEventArgs e)
@@ -1477,10 +1477,10 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private void UpdateAccountIdentity()
     {
         var p = A.Auth.Profile;
-        bool? signedIn = p is not null;
-        AccName.Text = signedIn == true ? p!.DisplayName : Loc.T("L_Acc_NotSignedIn");
+        bool signedIn = p is not null;
+        AccName.Text = signedIn ? p!.DisplayName : Loc.T("L_Acc_NotSignedIn");
         AccEmail.Text = p?.Email ?? "";
-        if (signedIn == true)
+        if (signedIn)
         {
             AccInitials.Text = InitialsOf(p!.DisplayName, p.Email);
             AccInitials.Visibility = Visibility.Visible;
@@ -1491,13 +1491,13 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             AccInitials.Visibility = Visibility.Collapsed;
             AccAvatarBg.SetResourceReference(Shape.FillProperty, "AvatarEmptyBg");
         }
-        AccSilhouette.Visibility = signedIn == true ? Visibility.Collapsed : Visibility.Visible;
+        AccSilhouette.Visibility = signedIn ? Visibility.Collapsed : Visibility.Visible;
         // При потерянной сессии вместо «Выйти» предлагается войти заново.
-        bool relog = signedIn == true && A.Auth.AuthLost && !_signingIn;
+        bool relog = signedIn && A.Auth.AuthLost && !_signingIn;
         ReloginPanel.Visibility = relog ? Visibility.Visible : Visibility.Collapsed;
-        LinkSignOutBlock.Visibility = signedIn == true && !relog && !_signingIn
+        LinkSignOutBlock.Visibility = signedIn && !relog && !_signingIn
             ? Visibility.Visible : Visibility.Collapsed;
-        LinkSignInBlock.Visibility = signedIn == true || _signingIn ? Visibility.Collapsed : Visibility.Visible;
+        LinkSignInBlock.Visibility = signedIn || _signingIn ? Visibility.Collapsed : Visibility.Visible;
         SignInProgress.Visibility = _signingIn ? Visibility.Visible : Visibility.Collapsed;
         int enabled = A.Cfg.Mailboxes.Count(m => m.Enabled);
         AccSummary.Text = Loc.F("L_Acc_Summary", enabled,
@@ -1810,7 +1810,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     /// <summary>Подробность этапа: текст и длительность.</summary>
     private static string TestDetail(SelfTest.Step s)
     {
-        string d = s.Detail == "@noarrival" ? Loc.T("L_Test_NoArrival") : s.Detail;
+        string d = s.Detail == SelfTest.NoArrival ? Loc.T("L_Test_NoArrival") : s.Detail;
         // Duration is shown to one decimal place, so 2.34 s becomes " · 2.3 s". A zero duration
         // adds nothing.
         return d + (s.Took > TimeSpan.Zero ? $" · {s.Took.TotalSeconds:0.0} s" : "");
@@ -1831,8 +1831,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             Width = 22,
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 2, 0, 0),
-            Foreground = (Brush)(ok == true ? new SolidColorBrush(Color.FromRgb(0x10, 0x7c, 0x41))
-                : ok is false ? LicRed : LicAmber)
+            Foreground = ok == true ? new SolidColorBrush(Color.FromRgb(0x10, 0x7c, 0x41))
+                : ok is false ? LicRed : LicAmber
         };
         var label = new TextBlock
         {

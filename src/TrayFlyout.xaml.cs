@@ -11,7 +11,7 @@ using ObsaRex.Models;
 
 namespace ObsaRex;
 
-/// <summary>Click-away popover shown above the tray icon. Rebuilt each show to match the handoff.</summary>
+/// <summary>Click-away popover shown above the tray icon. Refilled on each show.</summary>
 public partial class TrayFlyout : Window
 {
     private Action? _emptyAction;

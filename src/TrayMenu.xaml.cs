@@ -5,7 +5,7 @@ using WinForms = System.Windows.Forms;
 
 namespace ObsaRex;
 
-/// <summary>Right-click popover — Open / Exit, restyled to match the handoff.</summary>
+/// <summary>Right-click popover — Open / Exit.</summary>
 public partial class TrayMenu : Window
 {
     private bool _allowHide;

@@ -104,13 +104,13 @@ public static class FirewallInfo
                         // A null address list reads as "*", meaning all local addresses.
                         string al = rule.LocalAddresses as string ?? "*";
                         if (!(al.Length == 0 || al == "*")) continue;   // applies to a narrower audience; not a general clearance on our network
-                        string g = rule.ApplicationName as string ?? "";
+                        string appPath = rule.ApplicationName as string ?? "";
                         string lp = rule.LocalPorts as string ?? "";
-                        if (g.Length > 0)
+                        if (appPath.Length > 0)
                         {
                             // A path-scoped rule is only ours when it keeps our exact
                             // binary path.
-                            if (selfPath.Length > 0 && string.Equals(g, selfPath, StringComparison.OrdinalIgnoreCase))
+                            if (selfPath.Length > 0 && string.Equals(appPath, selfPath, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.IsNullOrEmpty(lp) || lp == "*") any = true;
                                 else CollectPorts(lp, set);
@@ -122,7 +122,7 @@ public static class FirewallInfo
                         {
                             // A service-scoped rule only counts for the ObsaRex service,
                             // and not in the default mode.
-                            if (AppEnv.Mode != default && svc.Equals("ObsaRex", StringComparison.OrdinalIgnoreCase))
+                            if (AppEnv.Mode != default && svc.Equals(AppEnv.ServiceName, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.IsNullOrEmpty(lp) || lp == "*") any = true;
                                 else CollectPorts(lp, set);

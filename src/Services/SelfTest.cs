@@ -93,7 +93,7 @@ public sealed class SelfTest
         {
             t0 = DateTime.UtcNow;
             string? readErr = (await ReceiveAsync(imapPort, s.Mailbox.Address,
-                _proxy.PasswordFor(s.Mailbox), Array.Empty<string>(), ct)).Imap;
+                _proxy.PasswordFor(s.Mailbox), Array.Empty<string>(), ct)).Error;
             add(new(s.Mailbox.Address, true, "shared_imap", readErr == null,
                 readErr ?? $"localhost:{imapPort}", DateTime.UtcNow - t0));
             // If the own IMAP read failed, arrival cannot be checked, so an accepted send counts
@@ -166,7 +166,7 @@ public sealed class SelfTest
         }
     }
 
-    private async Task<(HashSet<string> Found, string? Imap)> ReceiveAsync(int port, string login,
+    private async Task<(HashSet<string> Found, string? Error)> ReceiveAsync(int port, string login,
         string password, IReadOnlyCollection<string> markers, CancellationToken ct)
     {
         var found = new HashSet<string>();
